@@ -77,7 +77,7 @@ public static class Program
 
         try
         {
-            var wf = Assembly.Load("System.Windows.Forms");
+            var wf = Assembly.Load("System.Windows.Forms, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089");
             Mark("8 System.Windows.Forms loaded " + wf.GetName().Version);
             var appT = wf.GetType("System.Windows.Forms.Application", true)!;
             appT.GetMethod("EnableVisualStyles")!.Invoke(null, null);
